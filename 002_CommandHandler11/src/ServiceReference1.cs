@@ -5,24 +5,25 @@
  */
 using System.Collections.Generic;
 using System.ServiceModel;
-using System.Xml.Serialization;
+using System.Runtime.Serialization;
 
 namespace CommandHandler_1_1.ServiceReference1
 {
-    [XmlType(Namespace = "http://tempuri.org/")]
+    [CollectionDataContract(Name = "ArrayOfString", Namespace = "http://tempuri.org/", ItemName = "string")]
     public class ArrayOfString : List<string>
     {
     }
 
-    [XmlType(Namespace = "http://tempuri.org/")]
+    [DataContract(Namespace = "http://tempuri.org/")]
     public class ACTRet
     {
+        [DataMember]
         public int iRet;
+        [DataMember]
         public string lic;
     }
 
     [ServiceContract(Namespace = "http://tempuri.org/", ConfigurationName = "ServiceReference1.Service1Soap")]
-    [XmlSerializerFormat]
     public interface Service1Soap
     {
         [OperationContract(Action = "http://tempuri.org/TestConnection", ReplyAction = "*")]
