@@ -1,6 +1,6 @@
 /*
- * The client of the licence service's text protocol (1.1). Each command is sent as "XX param<EOF>"
- * over TCP and each answer is read up to its "<EOF>"; an answer starting with "ERROR" carries the
+ * The client of the licence service's text protocol (1.1). On connecting it sends the protocol version,
+ * "1.1<EOF>", which the service answers in kind; then each command is sent as "XX param<EOF>" over TCP and each answer is read up to its "<EOF>"; an answer starting with "ERROR" carries the
  * service's error code. The service's address and port come from the App.config settings
  * ServiceAddress and ServicePort.
  */
@@ -228,6 +228,10 @@ namespace NLT
             TcpClient tcp = new TcpClient(m_address, int.Parse(ConfigurationManager.AppSettings["ServicePort"]));
             m_tcp = tcp;
             m_stream = tcp.GetStream();
+            byte[] version = Encoding.UTF8.GetBytes("1.1" + Envelope);
+            m_stream.Write(version, 0, version.Length);
+            if (Receive() != "1.1")
+                throw new InvalidOperationException("The licence service does not speak protocol 1.1.");
         }
     }
 }
