@@ -2,7 +2,7 @@
 # Builds the test project with the parts it covers and runs the xunit tests under Mono; prints "N passed, N failed".
 set -eu
 cd "$(dirname "$0")"
-dotnet build tests/Security.Tests.csproj -v q -nologo
+dotnet build Security.slnx -v q -nologo
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner=$(ls "$packages"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
