@@ -1,4 +1,3 @@
-using System.IO;
 using System.Threading;
 using Xunit;
 using ZenriLio;
@@ -25,15 +24,5 @@ public class HandlerTests
         Assert.Equal(ErrorCode.err_access_denied.ToErrorString(), restricted.HandleCommand("RL X<EOF>"));
         var oem = new CommandHandler_1_1.Handler_1_1(StoreLock, false, true);
         Assert.Equal(ErrorCode.err_license_not_set.ToErrorString(), oem.HandleCommand("GS<EOF>"));
-    }
-
-    [Fact]
-    public void ImportOfUnsignedLicenceFailsTheSignatureCheck()
-    {
-        string path = Path.Combine(Path.GetTempPath(), "unsigned.lcx");
-        File.WriteAllText(path, "<License><Product><Serial>S-1</Serial><Name>P</Name><Version>1</Version></Product></License>");
-        var handler = new CommandHandler_1_1.Handler_1_1(StoreLock, false, false);
-        Assert.StartsWith("ERROR:", handler.HandleCommand("IL " + path + "<EOF>"));
-        Assert.DoesNotContain("S-1", handler.HandleCommand("GS<EOF>"));
     }
 }

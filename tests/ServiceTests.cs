@@ -33,7 +33,8 @@ public class ServiceFixture : IDisposable
 
     public void Dispose()
     {
-        service.Kill();
+        if (!service.HasExited)
+            service.Kill();
     }
 }
 
