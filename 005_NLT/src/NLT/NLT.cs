@@ -292,7 +292,7 @@ namespace NLT
                     case PackageContentType.Packages:
                         bool closeDialog;
                         List<string> failedLicenses = m_client.ImportPackage(package, out closeDialog);
-                        if(!closeDialog || failedLicenses == null || failedLicenses.Count == 0)
+                        if(!closeDialog || failedLicenses == null || failedLicenses.Count != 0)
                             throw new CommandException(LOADING_FAILED);
                         break;
                     case PackageContentType.ReactivationInfo:
