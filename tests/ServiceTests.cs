@@ -87,4 +87,16 @@ public class ServiceTests : IClassFixture<ServiceFixture>
         Assert.Equal(109, Nlt("download SN-1"));
         Assert.Equal(104, Nlt("proxy host 70000"));
     }
+
+    [Fact]
+    public void NltLoadFailsWhenALicenceOfThePackageIsRefused()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "unsigned.lcxp");
+        var package = new NLT.PackageContents { ContentType = NLT.PackageContentType.Packages };
+        package.Licenses["SN-9"] = "<License><Product><Serial>SN-9</Serial></Product></License>";
+        package.Export(path);
+        Assert.Equal(111, Nlt("load \"" + path + "\""));
+        File.WriteAllText(path, "no package");
+        Assert.Equal(114, Nlt("load \"" + path + "\""));
+    }
 }
