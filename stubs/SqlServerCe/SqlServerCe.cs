@@ -11,7 +11,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 
 namespace System.Data.SqlServerCe
 {
@@ -104,9 +104,10 @@ namespace System.Data.SqlServerCe
 
         public SqlCeConnection()
         {
+            Inner.StateChange += (sender, e) => OnStateChange(e);
         }
 
-        public SqlCeConnection(string connectionString)
+        public SqlCeConnection(string connectionString) : this()
         {
             ConnectionString = connectionString;
         }
@@ -305,7 +306,36 @@ namespace System.Data.SqlServerCe
 
         public override int ExecuteNonQuery() { return Prepared().ExecuteNonQuery(); }
         public override object ExecuteScalar() { return Prepared().ExecuteScalar(); }
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) { return Prepared().ExecuteReader(behavior); }
+
+        /// <summary>
+        /// SQL CE lets a connection read more than one result at a time (lazy loading does), MariaDB
+        /// doesn't: the rows are read in full and handed back from memory.
+        /// </summary>
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+        {
+            var table = new DataTable();
+            using (MySqlDataReader reader = Prepared().ExecuteReader())
+            {
+                for (int i = 0; i < reader.FieldCount; i++)
+                {
+                    // COUNT gives int in SQL CE, bigint in MariaDB.
+                    string name = reader.GetName(i);
+                    Type type = name.StartsWith("COUNT(", StringComparison.OrdinalIgnoreCase) ? typeof(int) : reader.GetFieldType(i);
+                    table.Columns.Add(table.Columns.Contains(name) ? name + "_" + i : name, type);
+                }
+                var values = new object[reader.FieldCount];
+                while (reader.Read())
+                {
+                    reader.GetValues(values);
+                    table.Rows.Add(values);
+                }
+            }
+            if ((behavior & CommandBehavior.CloseConnection) != 0)
+            {
+                DbConnection.Close();
+            }
+            return table.CreateDataReader();
+        }
     }
 
     public class SqlCeProviderFactory : DbProviderFactory
