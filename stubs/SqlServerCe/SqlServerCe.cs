@@ -318,10 +318,8 @@ namespace System.Data.SqlServerCe
             {
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    // COUNT gives int in SQL CE, bigint in MariaDB.
                     string name = reader.GetName(i);
-                    Type type = name.StartsWith("COUNT(", StringComparison.OrdinalIgnoreCase) ? typeof(int) : reader.GetFieldType(i);
-                    table.Columns.Add(table.Columns.Contains(name) ? name + "_" + i : name, type);
+                    table.Columns.Add(table.Columns.Contains(name) ? name + "_" + i : name, reader.GetFieldType(i));
                 }
                 var values = new object[reader.FieldCount];
                 while (reader.Read())
@@ -334,7 +332,53 @@ namespace System.Data.SqlServerCe
             {
                 DbConnection.Close();
             }
-            return table.CreateDataReader();
+            return new BufferedReader(table);
+        }
+
+        /// <summary>
+        /// COUNT gives int in SQL CE and bigint in MariaDB, SUM of bigint gives bigint in SQL CE and
+        /// decimal in MariaDB: the typed getters convert.
+        /// </summary>
+        private class BufferedReader : DbDataReader
+        {
+            private readonly DataTableReader rows;
+
+            public BufferedReader(DataTable table)
+            {
+                rows = table.CreateDataReader();
+            }
+
+            public override int GetInt32(int ordinal) { return Convert.ToInt32(rows.GetValue(ordinal)); }
+            public override long GetInt64(int ordinal) { return Convert.ToInt64(rows.GetValue(ordinal)); }
+            public override int Depth { get { return 0; } }
+            public override int FieldCount { get { return rows.FieldCount; } }
+            public override bool HasRows { get { return rows.HasRows; } }
+            public override bool IsClosed { get { return rows.IsClosed; } }
+            public override int RecordsAffected { get { return rows.RecordsAffected; } }
+            public override object this[int ordinal] { get { return rows[ordinal]; } }
+            public override object this[string name] { get { return rows[name]; } }
+            public override bool GetBoolean(int ordinal) { return Convert.ToBoolean(rows.GetValue(ordinal)); }
+            public override byte GetByte(int ordinal) { return rows.GetByte(ordinal); }
+            public override long GetBytes(int ordinal, long offset, byte[] buffer, int at, int length) { return rows.GetBytes(ordinal, offset, buffer, at, length); }
+            public override char GetChar(int ordinal) { return rows.GetChar(ordinal); }
+            public override long GetChars(int ordinal, long offset, char[] buffer, int at, int length) { return rows.GetChars(ordinal, offset, buffer, at, length); }
+            public override string GetDataTypeName(int ordinal) { return rows.GetDataTypeName(ordinal); }
+            public override DateTime GetDateTime(int ordinal) { return rows.GetDateTime(ordinal); }
+            public override decimal GetDecimal(int ordinal) { return Convert.ToDecimal(rows.GetValue(ordinal)); }
+            public override double GetDouble(int ordinal) { return Convert.ToDouble(rows.GetValue(ordinal)); }
+            public override Collections.IEnumerator GetEnumerator() { return rows.GetEnumerator(); }
+            public override Type GetFieldType(int ordinal) { return rows.GetFieldType(ordinal); }
+            public override float GetFloat(int ordinal) { return Convert.ToSingle(rows.GetValue(ordinal)); }
+            public override Guid GetGuid(int ordinal) { return rows.GetGuid(ordinal); }
+            public override short GetInt16(int ordinal) { return Convert.ToInt16(rows.GetValue(ordinal)); }
+            public override string GetName(int ordinal) { return rows.GetName(ordinal); }
+            public override int GetOrdinal(string name) { return rows.GetOrdinal(name); }
+            public override string GetString(int ordinal) { return rows.GetString(ordinal); }
+            public override object GetValue(int ordinal) { return rows.GetValue(ordinal); }
+            public override int GetValues(object[] values) { return rows.GetValues(values); }
+            public override bool IsDBNull(int ordinal) { return rows.IsDBNull(ordinal); }
+            public override bool NextResult() { return rows.NextResult(); }
+            public override bool Read() { return rows.Read(); }
         }
     }
 
