@@ -309,7 +309,7 @@ namespace ZenriLio.Service.Repository.Repositories
                     license.NotificationStatus = 0;
                     license.NotificationUTC = null;
                     license.PageCount = pageCount;
-
+                    context.SaveChanges();
                 }
                 // Mapped with UsageInformationType.No, so the returned licence carries a null
                 // usage list.
@@ -461,7 +461,7 @@ namespace ZenriLio.Service.Repository.Repositories
             foreach (string licId in licenseIds)
             {
                 License validLicense = GetLicense(licId, UsageInformationType.Full);
-                if( validLicense.PageCount < validLicense.UsedPageCount && validLicense.PeriodPageCount < validLicense.UsedPeriodPageCount )
+                if( validLicense.PageCount > validLicense.UsedPageCount && validLicense.PeriodPageCount > validLicense.UsedPeriodPageCount )
                 {
                     return LicenseStatus.ValidLicense;
                 }
