@@ -83,6 +83,9 @@ public class ServiceTests : IClassFixture<ServiceFixture>
         Assert.Equal(0, Nlt("hwfp"));
         Assert.Equal(103, Nlt("bogus"));
         Assert.Equal(105, Nlt("activate"));
+        Assert.Equal(108, Nlt("activate SN-1"));
+        Assert.Equal(110, Nlt("deactivate SN-1"));
+        Assert.Equal(112, Nlt("remove SN-1"));
         Assert.Equal(107, Nlt("load missing.lcxp"));
         Assert.Equal(109, Nlt("download SN-1"));
         Assert.Equal(104, Nlt("proxy host 70000"));
