@@ -101,6 +101,8 @@ public class LicenseStoreTests
     [Fact]
     public void ProcessedPagesAreCounted()
     {
+        // An installed machine has the licensing key; without it IncreaseProcessedPages writes nothing.
+        Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Normenex\Licensing").Close();
         foreach (CommandHandler.IHandler handler in Handlers())
         {
             Assert.Equal("OK<EOF>", handler.HandleCommand("PR 5<EOF>"));
