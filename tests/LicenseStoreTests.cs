@@ -80,10 +80,19 @@ public class LicenseStoreTests
     }
 
     [Fact]
-    public void RemoveOfUnknownSerialIsRefused()
+    public void RemoveDeletesAStoredLicenceAndRefusesAnUnknownSerial()
     {
         foreach (CommandHandler.IHandler handler in Handlers())
-            Fails(handler, "RL NO-SUCH-SERIAL", ErrorCode.LICERRORSLNULL);
+        {
+            // A licence of the store, as NLic loads it at start.
+            var file = new LicFile();
+            file.LoadLicFile(MakeFile("RM-1.lcx", Licence.Replace("LS-1", "RM-1")), LicFile.LOADTYPE.LOADTYPE_FILE);
+            file.ExtractInfo();
+            NLic.Instance.LicenseFileSet.AddLicense("RM-1", file);
+            Assert.Equal("OK<EOF>", handler.HandleCommand("RL RM-1<EOF>"));
+            Assert.False(File.Exists(file.m_filePath));
+            Fails(handler, "RL RM-1", ErrorCode.LICERRORSLNULL);
+        }
     }
 
     [Fact]

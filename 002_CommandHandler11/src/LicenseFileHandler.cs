@@ -110,8 +110,9 @@ namespace CommandHandler_1_1
 	    }
 
 	    /// <summary>
-	    /// Stays open for the object's lifetime once SetLicenseFile has run. Its path with "Store"
-	    /// appended names the temporary store folder, and the finalizer closes and deletes it.
+	    /// Stays open for the object's lifetime once SetLicenseFile has run, or until it runs again.
+	    /// Its path with "Store" appended names the temporary store folder, and the finalizer closes
+	    /// and deletes it.
 	    /// </summary>
 	    FileStream	lockerFile_;
 	    string		lockerFilePath_;
@@ -956,7 +957,7 @@ namespace CommandHandler_1_1
 
         static void RemoveLicenseFile(String serial, ZenriLio.LicFile licenseFile)
         {
-            if (ZenriLio.NLic.Instance.LicenseFileSet.Remove(serial, true))
+            if (!ZenriLio.NLic.Instance.LicenseFileSet.Remove(serial, true))
             {
                 ZenriLio.InternalLog.Log(TraceEventType.Error, String.Format("RemoveLicense: The license '{0}' could not be removed.", serial));
                 throw new ZenriLio.ErrorCodeException(ZenriLio.ErrorCode.LICERRORCNOREM, String.Format("Couldn't remove license '{0}'.", serial));
@@ -1139,6 +1140,18 @@ namespace CommandHandler_1_1
         string CreateTemporaryDirectoryAndLockerFile()
         {
             ZenriLio.InternalLog.Log(TraceEventType.Verbose, "CreateTemporaryDirectoryAndLockerFile");
+
+            // A second call releases the locker file and the store folder of the first.
+            if (lockerFile_ != null)
+            {
+                lockerFile_.Close();
+                File.Delete(lockerFilePath_);
+                try {
+                    Directory.Delete(temporaryDirectory_, true);
+                }
+                catch {
+                }
+            }
 
             lockerFile_ = null;
             lockerFilePath_ = null;

@@ -106,8 +106,9 @@ namespace CommandHandler_1_0
 		string		SecretKey;
 
 		/// <summary>
-		/// Kept open for the object's lifetime so the paired directory (locker path plus "Store")
-		/// counts as taken by this process; see CreateTemporaryDirectoryAndLockerFile.
+		/// Kept open for the object's lifetime, or until the next SetLicenseFile, so the paired
+		/// directory (locker path plus "Store") counts as taken by this process; see
+		/// CreateTemporaryDirectoryAndLockerFile.
 		/// </summary>
 		FileStream	lockerFile_;
 		string		lockerFilePath_;
@@ -846,7 +847,7 @@ namespace CommandHandler_1_0
 
 		private static void RemoveLicenseFile( string serial, LicFile licenseFile)
 		{
-			if( NLic.Instance.LicenseFileSet.Remove( serial, true))
+			if( !NLic.Instance.LicenseFileSet.Remove( serial, true))
 			{
 				InternalLog.Log(TraceEventType.Error, string.Format("RemoveLicense: The license '{0}' could not be removed.", serial ));
 				throw new ErrorCodeException(ErrorCode.LicCouldntRemove, string.Format("Couldn't remove license '{0}'.",serial));
@@ -1017,6 +1018,20 @@ namespace CommandHandler_1_0
 		private string CreateTemporaryDirectoryAndLockerFile()
 		{
 			InternalLog.Log(TraceEventType.Verbose, "CreateTemporaryDirectoryAndLockerFile");
+
+			// A second call releases the locker file and the store folder of the first.
+			if ( lockerFile_ != null)
+			{
+				lockerFile_.Close();
+				File.Delete( lockerFilePath_);
+				try
+				{
+					Directory.Delete( temporaryDirectory_, true);
+				}
+				catch
+				{
+				}
+			}
 
 			lockerFile_ = null;
 			lockerFilePath_ = null;

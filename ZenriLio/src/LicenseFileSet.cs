@@ -1,6 +1,6 @@
 /*
  * The licences of the machine by serial. The indexer gives null for an unknown serial. Remove
- * returns true when it failed (the handlers throw on true).
+ * returns true when the licence left the set (and its file the disk, when asked).
  */
 using System;
 using System.Collections.Generic;
@@ -28,7 +28,7 @@ namespace ZenriLio
         {
             LicFile file = this[serial];
             if (file == null)
-                return true;
+                return false;
             try
             {
                 if (deleteFile)
@@ -36,17 +36,17 @@ namespace ZenriLio
             }
             catch (Exception)
             {
-                return true;
+                return false;
             }
-            return !m_files.Remove(serial);
+            return m_files.Remove(serial);
         }
 
         public bool Remove(List<string> serials, bool deleteFile)
         {
-            bool failed = false;
+            bool removed = true;
             foreach (string serial in serials)
-                failed |= Remove(serial, deleteFile);
-            return failed;
+                removed &= Remove(serial, deleteFile);
+            return removed;
         }
 
         /// <summary>
