@@ -25,4 +25,20 @@ public class HandlerTests
         var oem = new CommandHandler_1_1.Handler_1_1(StoreLock, false, true);
         Assert.Equal(ErrorCode.err_license_not_set.ToErrorString(), oem.HandleCommand("GS<EOF>"));
     }
+
+    [Fact]
+    public void ACommandThatThrowsLeavesTheBuffer()
+    {
+        foreach (bool version11 in new[] { true, false })
+        {
+            var storeLock = new Mutex();
+            CommandHandler.IHandler handler = version11 ? (CommandHandler.IHandler)new CommandHandler_1_1.Handler_1_1(storeLock, false, false) : new CommandHandler_1_0.Handler_1_0(storeLock, false, false);
+            // Another connection's thread ended while it held the store lock, so GS's wait throws.
+            var thread = new Thread(() => storeLock.WaitOne());
+            thread.Start();
+            thread.Join();
+            Assert.Throws<AbandonedMutexException>(() => handler.HandleCommand("GS<EOF>"));
+            Assert.Equal(version11 ? "1.1<EOF>" : "1.0<EOF>", handler.HandleCommand("GV<EOF>"));
+        }
+    }
 }

@@ -135,78 +135,83 @@ namespace CommandHandler_1_1
 
             sCmd = m_CommandToProcess.Substring( 0, 2 );
 
-            switch ( sCmd )
+            try
             {
-                case "GV":
-                    sResult = ReturnVersionString();
-                    break;
-                case "SP":
-                    sResult = SetProductAndVersion();
-                    break;
-                case "GF":
-                    sResult = GetFeatureValidity();
-                    break;
-                case "PR":
-                    sResult = IncreaseProcessedPages();
-                    break;
-                case "DL":
-                    sResult = DownloadLicenseFile();
-                    break;
-                case "RL":
-                    sResult = RemoveLicenseFile();
-                    break;
-                case "AL":
-                    sResult = ActivateLicenseFile();
-                    break;
-                case "DA":
-                    sResult = DeactivateLicenseFile();
-                    break;
-                case "IL":
-                    sResult = ImportLicenseFile();
-                    break;
-                case "GS":
-                    sResult = GetSerials();
-                    break;
-                case "GC":
-                    sResult = GetCustomerInfo();
-                    break;
-                case "GT":
-                    sResult = GetFeatures();
-                    break;
-                case "GI":
-                    sResult = GetLicenseInfo();
-                    break;
-                case "GH":
-                    sResult = GetHardwarefingerprint();
-                    break;
-                case "SL":
-                    sResult = SetLicenseFile();
-                    break;
-                case "GL":
-                    sResult = GetPublicLog();
-                    break;
-                case "CL":
-                    sResult = ClearPublicLog();
-                    break;
-                case "CP":
-                    sResult = ChangeProxyInfo();
-                    break;
-                case "GP":
-                    sResult = GetProxyInfo();
-                    break;
-                case "TC":
-                    sResult = TestConnection();
-                    break;
-                case "EK":
-                    sResult = EncryptKey();
-                    break;
-                default:
-                    sResult = ErrorCode.err_protocol.ToErrorString();
-                    m_publicLog.Log( ErrorCode.err_protocol, "Invalid message sent by program to license manager service." );
-                    break;
-            }   // switch
-
-            m_CommandQueue.Remove( 0, m_CommandToProcess.Length + EnvelopeLength );
+                switch ( sCmd )
+                {
+                    case "GV":
+                        sResult = ReturnVersionString();
+                        break;
+                    case "SP":
+                        sResult = SetProductAndVersion();
+                        break;
+                    case "GF":
+                        sResult = GetFeatureValidity();
+                        break;
+                    case "PR":
+                        sResult = IncreaseProcessedPages();
+                        break;
+                    case "DL":
+                        sResult = DownloadLicenseFile();
+                        break;
+                    case "RL":
+                        sResult = RemoveLicenseFile();
+                        break;
+                    case "AL":
+                        sResult = ActivateLicenseFile();
+                        break;
+                    case "DA":
+                        sResult = DeactivateLicenseFile();
+                        break;
+                    case "IL":
+                        sResult = ImportLicenseFile();
+                        break;
+                    case "GS":
+                        sResult = GetSerials();
+                        break;
+                    case "GC":
+                        sResult = GetCustomerInfo();
+                        break;
+                    case "GT":
+                        sResult = GetFeatures();
+                        break;
+                    case "GI":
+                        sResult = GetLicenseInfo();
+                        break;
+                    case "GH":
+                        sResult = GetHardwarefingerprint();
+                        break;
+                    case "SL":
+                        sResult = SetLicenseFile();
+                        break;
+                    case "GL":
+                        sResult = GetPublicLog();
+                        break;
+                    case "CL":
+                        sResult = ClearPublicLog();
+                        break;
+                    case "CP":
+                        sResult = ChangeProxyInfo();
+                        break;
+                    case "GP":
+                        sResult = GetProxyInfo();
+                        break;
+                    case "TC":
+                        sResult = TestConnection();
+                        break;
+                    case "EK":
+                        sResult = EncryptKey();
+                        break;
+                    default:
+                        sResult = ErrorCode.err_protocol.ToErrorString();
+                        m_publicLog.Log( ErrorCode.err_protocol, "Invalid message sent by program to license manager service." );
+                        break;
+                }   // switch
+            }
+            finally
+            {
+                m_CommandQueue.Remove( 0, m_CommandToProcess.Length + EnvelopeLength );
+            }
 
             InternalLog.Log( System.Diagnostics.TraceEventType.Information, "ProcessCommand --> {0}", sResult );
 

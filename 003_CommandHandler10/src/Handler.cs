@@ -144,68 +144,73 @@ namespace CommandHandler_1_0
                 return "ERROR<EOF>";
             }
 
-            switch (m_CommandToProcess.Substring(0, 2))
+            try
             {
-                case "GV":
-                    returnStr = ReturnVersionString();
-                    break;
-                case "SP":
-                    returnStr = SetProductAndVersion();
-                    break;
-                case "GF":
-                    returnStr = GetFeatureValidity();
-                    break;
-                case "PR":
-                    returnStr = IncreaseProcessedPages();
-                    break;
-                case "DL":
-                    returnStr = DownloadLicenseFile();
-                    break;
-                case "RL":
-                    returnStr = RemoveLicenseFile();
-                    break;
-                case "AL":
-                    returnStr = ActivateLicenseFile();
-                    break;
-                case "DA":
-                    returnStr = DeactivateLicenseFile();
-                    break;
-                case "IL":
-                    returnStr = ImportLicenseFile();
-                    break;
-                case "GS":
-                    returnStr = GetSerials();
-                    break;
-                case "GC":
-                    returnStr = GetCustomerInfo();
-                    break;
-                case "GT":
-                    returnStr = GetFeatures();
-                    break;
-                case "GI":
-                    returnStr = GetLicenseInfo();
-                    break;
-                case "GH":
-                    returnStr = GetHardwarefingerprint();
-                    break;
-                case "SL":
-                    returnStr = SetLicenseFile();
-                    break;
-                case "GL":
-                    returnStr = GetPublicLog();
-                    break;
-                case "CL":
-                    returnStr = ClearPublicLog();
-                    break;
-                default:
-                    returnStr = "UNKNOWN COMMAND<EOF>";
-                    m_publicLog.Log(ErrorCode.LMSClientInvalidMessage, "Invalid message sent by program to license manager service.");
-                    break;
+                switch (m_CommandToProcess.Substring(0, 2))
+                {
+                    case "GV":
+                        returnStr = ReturnVersionString();
+                        break;
+                    case "SP":
+                        returnStr = SetProductAndVersion();
+                        break;
+                    case "GF":
+                        returnStr = GetFeatureValidity();
+                        break;
+                    case "PR":
+                        returnStr = IncreaseProcessedPages();
+                        break;
+                    case "DL":
+                        returnStr = DownloadLicenseFile();
+                        break;
+                    case "RL":
+                        returnStr = RemoveLicenseFile();
+                        break;
+                    case "AL":
+                        returnStr = ActivateLicenseFile();
+                        break;
+                    case "DA":
+                        returnStr = DeactivateLicenseFile();
+                        break;
+                    case "IL":
+                        returnStr = ImportLicenseFile();
+                        break;
+                    case "GS":
+                        returnStr = GetSerials();
+                        break;
+                    case "GC":
+                        returnStr = GetCustomerInfo();
+                        break;
+                    case "GT":
+                        returnStr = GetFeatures();
+                        break;
+                    case "GI":
+                        returnStr = GetLicenseInfo();
+                        break;
+                    case "GH":
+                        returnStr = GetHardwarefingerprint();
+                        break;
+                    case "SL":
+                        returnStr = SetLicenseFile();
+                        break;
+                    case "GL":
+                        returnStr = GetPublicLog();
+                        break;
+                    case "CL":
+                        returnStr = ClearPublicLog();
+                        break;
+                    default:
+                        returnStr = "UNKNOWN COMMAND<EOF>";
+                        m_publicLog.Log(ErrorCode.LMSClientInvalidMessage, "Invalid message sent by program to license manager service.");
+                        break;
+                }
             }
-
-            // Commands that reach the switch are removed only after their handler returns, because
-            // the handler reads m_CommandToProcess while it runs.
-            m_CommandQueue.Remove(0, m_CommandToProcess.Length + 5);
+            finally
+            {
+                // Commands that reach the switch are removed only after their handler returns or
+                // throws, because the handler reads m_CommandToProcess while it runs.
+                m_CommandQueue.Remove(0, m_CommandToProcess.Length + 5);
+            }
 
             InternalLog.Log(TraceEventType.Information, "ProcessCommand --> {0}", returnStr);
 
