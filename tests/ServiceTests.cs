@@ -92,10 +92,12 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     }
 
     [Fact]
-    public void NltLoadFailsWhenALicenceOfThePackageIsRefused()
+    public void NltLoadFailsOnlyWhenALicenceOfThePackageIsRefused()
     {
         string path = Path.Combine(Path.GetTempPath(), "unsigned.lcxp");
         var package = new NLT.PackageContents { ContentType = NLT.PackageContentType.Packages };
+        package.Export(path);
+        Assert.Equal(0, Nlt("load \"" + path + "\""));
         package.Licenses["SN-9"] = "<License><Product><Serial>SN-9</Serial></Product></License>";
         package.Export(path);
         Assert.Equal(111, Nlt("load \"" + path + "\""));

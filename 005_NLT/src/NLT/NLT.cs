@@ -269,9 +269,11 @@ namespace NLT
 
             try
             {
-                FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-                ms = new MemoryStream();
-                fs.CopyTo(ms);
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+                {
+                    ms = new MemoryStream();
+                    fs.CopyTo(ms);
+                }
                 package = new PackageContents();
                 package.Import(ms);
             }
