@@ -70,7 +70,7 @@ public class ServiceTests : IClassFixture<ServiceFixture>
 
     static int Nlt(string arguments)
     {
-        using (Process nlt = ServiceFixture.Start(Path.Combine(ServiceFixture.Root, "005_NLT/bin/Debug/NLT.exe"), arguments))
+        using (Process nlt = ServiceFixture.Start(Path.Combine(ServiceFixture.Root, "NLT/bin/Debug/NLT.exe"), arguments))
         {
             nlt.WaitForExit();
             return nlt.ExitCode;
