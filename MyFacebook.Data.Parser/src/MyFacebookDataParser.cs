@@ -16,9 +16,7 @@ namespace MyFacebook.Data.Parser
           if(String.IsNullOrEmpty(json))
               return null;
 
-          Dictionary<string, string> result = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
-
-          return result;
+          return JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
       }
 
       public static MyFacebookAlbum ParseAsMyFacebookAlbum(string json)
@@ -26,9 +24,7 @@ namespace MyFacebook.Data.Parser
           if (String.IsNullOrEmpty(json))
               return null;
 
-          MyFacebookAlbum result = JsonConvert.DeserializeObject<MyFacebookAlbum>(json);
-
-          return result;
+          return JsonConvert.DeserializeObject<MyFacebookAlbum>(json);
       }
 
       public static MyFacebookCreatedItem ParseAsMyFacebookCreatedItem(string json)
@@ -36,9 +32,7 @@ namespace MyFacebook.Data.Parser
           if (String.IsNullOrEmpty(json))
               return null;
 
-          MyFacebookCreatedItem result = JsonConvert.DeserializeObject<MyFacebookCreatedItem>(json);
-
-          return result;
+          return JsonConvert.DeserializeObject<MyFacebookCreatedItem>(json);
       }
 
       /// <summary>
@@ -49,9 +43,7 @@ namespace MyFacebook.Data.Parser
           if (String.IsNullOrEmpty(json))
               return null;
 
-          MyFacebookAlbumsJsonData result = JsonConvert.DeserializeObject<MyFacebookAlbumsJsonData>(json);
-
-          return result;
+          return JsonConvert.DeserializeObject<MyFacebookAlbumsJsonData>(json);
       }
 
       public static List<MyFacebookAlbum> ParseAsMyFacebookAlbumsList(string json)
@@ -91,9 +83,7 @@ namespace MyFacebook.Data.Parser
           if (String.IsNullOrEmpty(json))
               return null;
 
-          MyFacebookPermissionJsonData result = JsonConvert.DeserializeObject<MyFacebookPermissionJsonData>(json);
-
-          return result;
+          return JsonConvert.DeserializeObject<MyFacebookPermissionJsonData>(json);
       }
 
       public static List<MyFacebookPermission> ParseAsMyFacebookPermissionList(string json)
@@ -125,9 +115,7 @@ namespace MyFacebook.Data.Parser
           if (String.IsNullOrEmpty(json))
               return null;
 
-          MyFacebookUser result = JsonConvert.DeserializeObject<MyFacebookUser>(json);
-
-          return result;
+          return JsonConvert.DeserializeObject<MyFacebookUser>(json);
       }
 
       /// <summary>
