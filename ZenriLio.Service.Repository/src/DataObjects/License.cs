@@ -264,17 +264,16 @@ namespace ZenriLio.Service.Repository.DataObjects
             using (MemoryStream memStream = new MemoryStream(bytes))
             {
                 BinaryFormatter binForm = new BinaryFormatter();
-                License license = (License)binForm.Deserialize(memStream);
-                return license;
+                return (License)binForm.Deserialize(memStream);
             }
         }
 
-        public static string SerializeLicenses(List<License> license)
+        public static string SerializeLicenses(List<License> licenses)
         {
             using (MemoryStream ms = new MemoryStream())
             {
                 BinaryFormatter formatter = new BinaryFormatter();
-                formatter.Serialize(ms, license);
+                formatter.Serialize(ms, licenses);
                 byte[] bytes = ms.ToArray();
                 return Convert.ToBase64String(bytes);
             }
@@ -287,8 +286,7 @@ namespace ZenriLio.Service.Repository.DataObjects
             using (MemoryStream memStream = new MemoryStream(bytes))
             {
                 BinaryFormatter binForm = new BinaryFormatter();
-                List<License> license = (List<License>)binForm.Deserialize(memStream);
-                return license;
+                return (List<License>)binForm.Deserialize(memStream);
             }
         }
     }

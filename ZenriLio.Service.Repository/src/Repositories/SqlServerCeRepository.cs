@@ -206,17 +206,17 @@ namespace ZenriLio.Service.Repository.Repositories
                 using (var transaction = context.Database.BeginTransaction(System.Data.IsolationLevel.RepeatableRead))
                 {
                     string sql_query = string.Format(CheckIfTableExistsCommand, LicenseTableName);
-                    int[] id = context.Database.SqlQuery<int>(sql_query).ToArray();
+                    int[] counts = context.Database.SqlQuery<int>(sql_query).ToArray();
                     // Example: on a freshly created file all three counts are 0, so the License,
                     // NodeInformation and UsageInformation tables are all created.
-                    if (id.Length == 1 && id[0] == 0)
+                    if (counts.Length == 1 && counts[0] == 0)
                     {
                         context.Database.ExecuteSqlCommand(CreateLicenseTableCommand);
                     }
 
                     sql_query = string.Format(CheckIfTableExistsCommand, NodeInformationTableName);
-                    id = context.Database.SqlQuery<int>(sql_query).ToArray();
-                    if (id.Length == 1 && id[0] == 0)
+                    counts = context.Database.SqlQuery<int>(sql_query).ToArray();
+                    if (counts.Length == 1 && counts[0] == 0)
                     {
                         context.Database.ExecuteSqlCommand(CreateNodeInformationTableCommand);
                         isNewNodeInformationTbleCreated = true;
@@ -225,8 +225,8 @@ namespace ZenriLio.Service.Repository.Repositories
                     // UsageInformation is handled after License because its foreign key must
                     // reference an existing License table.
                     sql_query = string.Format(CheckIfTableExistsCommand, UsageInformationTableName);
-                    id = context.Database.SqlQuery<int>(sql_query).ToArray();
-                    if (id.Length == 1 && id[0] == 0)
+                    counts = context.Database.SqlQuery<int>(sql_query).ToArray();
+                    if (counts.Length == 1 && counts[0] == 0)
                     {
                         context.Database.ExecuteSqlCommand(CreateUsageInformationTableCommand);
                         // The constraint is added only when the usage table was created in this
@@ -242,7 +242,7 @@ namespace ZenriLio.Service.Repository.Repositories
                 // is the one from the first initialisation.
                 if (isNewNodeInformationTbleCreated)
                 {
-                    AddNodeInformation("HardwareFingerprint", ZenriLio.HWFP.GetHWFP(2, 0));
+                    AddNodeInformation(NodeInformation.HardwareFingerprint, ZenriLio.HWFP.GetHWFP(2, 0));
                 }
             }
         }
@@ -771,12 +771,12 @@ namespace ZenriLio.Service.Repository.Repositories
             {
                 // ToList materialises the rows before the loop, so the SaveChanges calls inside it
                 // don't run against an open query.
-                var usageInfoIds = from usageInfo in
+                var usageInfos = from usageInfo in
                                        context.SqlCeUsageInformations.Where(u => u.LicenseId == licenseId && u.Period == period).ToList()
                                    select usageInfo;
-                foreach (var usageInfo in usageInfoIds)
+                foreach (var usageInfo in usageInfos)
                 {
-                    usageInfo.Flag = usageInfo.Flag | 2;
+                    usageInfo.Flag = usageInfo.Flag | (int)UsageState.Unlocked;
                     usageInfo.Signature = "signature";
                     // Each row is saved on its own, so a failure partway through leaves the
                     // earlier rows saved.
