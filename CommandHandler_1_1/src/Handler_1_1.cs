@@ -75,7 +75,7 @@ namespace CommandHandler_1_1
 
             string sResult;
 
-            if ( data.IndexOf( "<EOF>" ) >= 0 )
+            if ( data.IndexOf( Envelope ) >= 0 )
             {
                 sResult = ProcessCommand();
             }
@@ -102,7 +102,7 @@ namespace CommandHandler_1_1
 
             // Take the command up to the <EOF> marker.
             String sInternalMessage = m_CommandQueue.ToString();
-            m_CommandToProcess = sInternalMessage.Substring( 0, sInternalMessage.IndexOf( "<EOF>" ) );
+            m_CommandToProcess = sInternalMessage.Substring( 0, sInternalMessage.IndexOf( Envelope ) );
             InternalLog.Log( System.Diagnostics.TraceEventType.Information, "--> ProcessCommand: " + m_CommandToProcess );
 
             string sCmd;

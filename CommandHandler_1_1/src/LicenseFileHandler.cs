@@ -32,8 +32,8 @@ namespace CommandHandler_1_1
 	    private const String DefaultPublicKey = "<RSAKeyValue><Modulus>yCBSj8vr9fuc3imJFbL7jSN7uMAM+vFUsiqg+ly7o9VguCNMoenJ7Ewmr0QTTIHxmnPgZbLpHU35jKLwW/GYQTwJ7GN9i/oyfyHOoX7viM2/Bo8UBkstpor04nJpsWUDl0ynp24TVMmAzzwyrulatkp5xkSOySRUyevxFFl8lpk=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
 	    /// <summary>
-	    /// Joins the serials in GetSerials, so a result looks like "A|B|C". GetLicenseInfo uses a
-	    /// literal "|" for the same character.
+	    /// Joins the serials in GetSerials, so a result looks like "A|B|C". GetLicenseInfo also puts it
+	    /// around the activation word.
 	    /// </summary>
 	    private const char SEPARATOR = '|';
 	    
@@ -194,7 +194,7 @@ namespace CommandHandler_1_1
                     {
                         // The proxy is set before the channel opens. Of the service calls in this
                         // class, only TestConnectionByServer passes explicit proxy information.
-                        ZenriLio.ProxyManager.SetProxy((WebClient)null, null);
+                        ZenriLio.ProxyManager.SetProxy(null, null);
                         client.Open();
 
                         ArrayOfString serialsToCheck = new ArrayOfString();
@@ -335,12 +335,12 @@ namespace CommandHandler_1_1
 			    String info = licFile.GetLicenseInfo();
 			    bool bHWFPMatched = false;
                 // This test reads the feature list directly, while the rest of the class asks
-                // IsNonOEM. The two tests are kept as they stand.
+                // IsNonOEM.
                 if (licFile.m_product.m_features.Contains("OEM"))
 				    bHWFPMatched = true;
                 else if (licFile.IsActivated())
                     bHWFPMatched = licFile.IsCorrectlyActivated(GetHardwareFingerprint());
-				return info+"|"+(bHWFPMatched ? "correct" : "incorrect") + "|";
+				return info + SEPARATOR + (bHWFPMatched ? "correct" : "incorrect") + SEPARATOR;
 		    }
 		    else 
 			    return "";
@@ -410,9 +410,9 @@ namespace CommandHandler_1_1
 		    bool bWasSuccessful = TestConnectionByServer(info);
 
             if (bWasSuccessful)
-			    ZenriLio.InternalLog.Log(TraceEventType.Information, String.Format("TestConnection: The connection can be estabilished."));
+			    ZenriLio.InternalLog.Log(TraceEventType.Information, "TestConnection: The connection can be estabilished.");
 		    else
-                ZenriLio.InternalLog.Log(TraceEventType.Error, String.Format("TestConnection: The connection cannot be estabilished."));
+                ZenriLio.InternalLog.Log(TraceEventType.Error, "TestConnection: The connection cannot be estabilished.");
 
 		    return bWasSuccessful;
 	    }
@@ -429,7 +429,7 @@ namespace CommandHandler_1_1
             {
                 using (Service1SoapClient client = new Service1SoapClient())
                 {
-                    ZenriLio.ProxyManager.SetProxy((WebClient)null, info);
+                    ZenriLio.ProxyManager.SetProxy(null, info);
 
                     client.Open();
                     try
@@ -538,7 +538,7 @@ namespace CommandHandler_1_1
             {
                 using (Service1SoapClient client = new Service1SoapClient())
                 {
-                    ZenriLio.ProxyManager.SetProxy((WebClient)null, null);
+                    ZenriLio.ProxyManager.SetProxy(null, null);
 
                     client.Open();
                     try
@@ -622,8 +622,7 @@ namespace CommandHandler_1_1
 
         String CalculatePathInStore(ZenriLio.LicFile originalLicenseFile)
         {
-		    String file = Path.GetFileName(originalLicenseFile.m_filePath);
-		    return Path.Combine(m_sStorePath, file);
+		    return Path.Combine(m_sStorePath, Path.GetFileName(originalLicenseFile.m_filePath));
         }
 
         /// <summary>
@@ -650,8 +649,8 @@ namespace CommandHandler_1_1
 	    {
             ZenriLio.LicFile licenseFile = GetLicenseForDeactivation(serial);
             CheckLicenseFileForDeactivation(serial, licenseFile);
-		    String hwpfToUse = GetHWFPForActivation(licenseFile, GetHardwareFingerprint());
-            DeactivateByServer(licenseFile, hwpfToUse);
+		    String hwfpToUse = GetHWFPForActivation(licenseFile, GetHardwareFingerprint());
+            DeactivateByServer(licenseFile, hwfpToUse);
             RemoveLicense(serial);
 
 		    ZenriLio.InternalLog.Log(TraceEventType.Information, "DeactivateLicense: License '{0}' successfully deactivated.", serial);
@@ -705,7 +704,7 @@ namespace CommandHandler_1_1
             {
                 using (Service1SoapClient client = new Service1SoapClient())
                 {
-                    ZenriLio.ProxyManager.SetProxy((WebClient)null, null);
+                    ZenriLio.ProxyManager.SetProxy(null, null);
 
                     client.Open();
                     try
@@ -903,8 +902,7 @@ namespace CommandHandler_1_1
         /// </summary>
         static String GetLicenseHTTPAddress(String serialNum)
         {
-		    String url = String.Format("{0}/{1}{2}", "http://licenses.example/sharescan", serialNum, ".lcx");
-		    return url;
+		    return String.Format("{0}/{1}{2}", "http://licenses.example/sharescan", serialNum, ".lcx");
         }
 
         /// <summary>
