@@ -444,7 +444,7 @@ namespace CommandHandler_1_0
         /// <summary>
         /// The mutex is held for the whole download, including the error logging. An
         /// ErrorCodeException keeps its own code and details in the log, while any other exception
-        /// is logged with the generic download code and the requested URI. The same pattern is used
+        /// is logged with the generic download code and the requested serial. The same pattern is used
         /// by the remove, activate, deactivate, import and set-license methods below.
         /// </summary>
         private string DownloadLicenseFile()
@@ -454,10 +454,10 @@ namespace CommandHandler_1_0
             {
 
 
-                string uri = GetParameters(m_CommandToProcess);
+                string serial = GetParameters(m_CommandToProcess);
                 try
                 {
-                    return m_LicenseFileHandler.DownloadLicense(uri) + "<EOF>";
+                    return m_LicenseFileHandler.DownloadLicense(serial) + "<EOF>";
                 }
                 catch (ErrorCodeException ecex)
                 {
@@ -466,7 +466,7 @@ namespace CommandHandler_1_0
                 }
                 catch
                 {
-                    m_publicLog.Log(ErrorCode.LMSClientDownloadUnknown, String.Format("Download License: Unknown error. Couldn't download license '{0}'.", uri));
+                    m_publicLog.Log(ErrorCode.LMSClientDownloadUnknown, String.Format("Download License: Unknown error. Couldn't download license '{0}'.", serial));
                     return "ERROR<EOF>";
                 }
             }
@@ -568,12 +568,12 @@ namespace CommandHandler_1_0
             m_storeLock.WaitOne();
             try
             {
-                string uri = GetParameters(m_CommandToProcess);
+                string licenseContent = GetParameters(m_CommandToProcess);
 
                 try
                 {
                     // The reply is the serial of the license that was just imported.
-                    return m_LicenseFileHandler.ImportLicense(uri).GetSerial() + "<EOF>";
+                    return m_LicenseFileHandler.ImportLicense(licenseContent).GetSerial() + "<EOF>";
                 }
                 catch (ErrorCodeException ecex)
                 {
@@ -620,17 +620,13 @@ namespace CommandHandler_1_0
         private string GetLicenseInfo()
         {
             string serial = GetParameters(m_CommandToProcess);
-            string returnStr = m_LicenseFileHandler.GetLicenseInfo(serial) + "<EOF>";
-
-            return returnStr;
+            return m_LicenseFileHandler.GetLicenseInfo(serial) + "<EOF>";
         }
 
         private string GetCustomerInfo()
         {
             string serial = GetParameters(m_CommandToProcess);
-            string returnStr = m_LicenseFileHandler.GetCustomerInfo(serial) + "<EOF>";
-
-            return returnStr;
+            return m_LicenseFileHandler.GetCustomerInfo(serial) + "<EOF>";
         }
 
         private string GetFeatures()
@@ -659,7 +655,7 @@ namespace CommandHandler_1_0
         /// </summary>
         private string SetLicenseFile()
         {
-            if (m_bLicenseFileSet == true)
+            if (m_bLicenseFileSet)
             {
                 InternalLog.Log(TraceEventType.Error, "The licenses are already set.");
                 m_publicLog.Log(ErrorCode.LMSClientCalledLMSAfterSetLicense, "Set License: The licenses are already set.");
@@ -669,11 +665,11 @@ namespace CommandHandler_1_0
             m_storeLock.WaitOne();
             try
             {
-                string uri = GetParameters(m_CommandToProcess);
+                string licenseFilePath = GetParameters(m_CommandToProcess);
 
                 try
                 {
-                    m_LicenseFileHandler.SetLicenseFile(uri);
+                    m_LicenseFileHandler.SetLicenseFile(licenseFilePath);
                     m_bLicenseFileSet = true;
 
                     return "OK<EOF>";

@@ -205,7 +205,7 @@ namespace CommandHandler_1_0
 				{
 					using( Service1SoapClient svc = new Service1SoapClient() )
 					{
-						ProxyManager.SetProxy( (WebClient)null, null);
+						ProxyManager.SetProxy( null, null);
 						svc.Open();
 
 						ArrayOfString serialsToSend = new ArrayOfString();
@@ -446,7 +446,7 @@ namespace CommandHandler_1_0
 			{
 				using( Service1SoapClient svc = new Service1SoapClient() )
 				{
-					ProxyManager.SetProxy( (WebClient)null, null);
+					ProxyManager.SetProxy( null, null);
 					svc.Open();
 					try
 					{
@@ -525,8 +525,7 @@ namespace CommandHandler_1_0
 		/// </summary>
 		private string CalculatePathInStore( LicFile originalLicenseFile)
 		{
-			string pathInStore = Path.Combine( m_sStorePath, Path.GetFileName( originalLicenseFile.m_filePath));
-			return pathInStore;
+			return Path.Combine( m_sStorePath, Path.GetFileName( originalLicenseFile.m_filePath));
 		}
 
 		/// <summary>
@@ -606,7 +605,7 @@ namespace CommandHandler_1_0
 			{
 				using( Service1SoapClient svc = new Service1SoapClient() )
 				{
-					ProxyManager.SetProxy( (WebClient)null, null);
+					ProxyManager.SetProxy( null, null);
 					svc.Open();
 					try
 					{
@@ -960,15 +959,14 @@ namespace CommandHandler_1_0
 			File.Copy( sLicenseFile, tempZipFilename);
 			using( Package pkgZipFile = Package.Open( tempZipFilename, FileMode.Open, FileAccess.Read))
 			{
-				PackagePartCollection arrParts = pkgZipFile.GetParts();
-				if ( arrParts.Count() > 0)
+				PackagePartCollection parts = pkgZipFile.GetParts();
+				if ( parts.Count() > 0)
 				{
 					int nLcxFileCount = 0;
 					List<string> readLicenses = new List<string>();
-					foreach( PackagePart pkg in arrParts)
+					foreach( PackagePart part in parts)
 					{
-						Uri uriFile = pkg.Uri;
-						string sPath = uriFile.OriginalString;
+						string sPath = part.Uri.OriginalString;
 						string sExt = Path.GetExtension( sPath);
 						string sFilename = Path.GetFileNameWithoutExtension( sPath);
 
@@ -976,7 +974,7 @@ namespace CommandHandler_1_0
 						{
 							nLcxFileCount++;
 							// Closing the reader also closes the part stream.
-							StreamReader reader = new StreamReader( pkg.GetStream());
+							StreamReader reader = new StreamReader( part.GetStream());
 							string sContents = reader.ReadToEnd();
 							reader.Close();
 							if( sContents.Length > 0)
