@@ -65,7 +65,7 @@ namespace AssemblyResolver
         /// <param name="assemblyResource">This running assembly</param>
         /// <param name="resourceName">The resource name of the assembly</param>
         /// <param name="assemblyName">The short name of the assembly</param>
-        /// <param name="key">The optional encryption key sed to encrypt this resource</param>
+        /// <param name="key">The optional encryption key used to encrypt this resource</param>
         /// <returns>The requested assembly, or null</returns>
         private static Assembly GetAssembly(Assembly assemblyResource, string resourceName, string assemblyName, string key)
         {

@@ -19,14 +19,14 @@ namespace NLT
     { 
         private int exitCode_;
         
-        public CommandException() : base()
-        {
-        }
-
         /// <summary>
         /// The parameterless constructor leaves the code at zero, which is the same value Main
         /// returns for a successful run.
         /// </summary>
+        public CommandException() : base()
+        {
+        }
+
         public CommandException(int exitCode) : base()
         {
             exitCode_ = exitCode;

@@ -85,9 +85,9 @@ namespace NLT
         /// The second value, when given, is sent as the fingerprint to activate for; otherwise the
         /// service uses its own.
         /// </summary>
-        public bool ActivateLicense(string serial, string sweoiid)
+        public bool ActivateLicense(string serial, string hardwareFingerprint)
         {
-            return TrySend("AL", sweoiid == null ? serial : serial + " " + sweoiid) != null;
+            return TrySend("AL", hardwareFingerprint == null ? serial : serial + " " + hardwareFingerprint) != null;
         }
 
         public bool DeactivateLicense(string serial)

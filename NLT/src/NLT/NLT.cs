@@ -225,9 +225,9 @@ namespace NLT
             if (parameters.Length != 2 && parameters.Length != 1)
                 throw new CommandException(INVALID_SERIAL);
             string serial = parameters[0];
-            string sweoiid = parameters.Length == 1 ? null : parameters[1];
+            string hardwareFingerprint = parameters.Length == 1 ? null : parameters[1];
             CheckSerialParameter(serial);
-            if (!m_client.ActivateLicense(serial, sweoiid))
+            if (!m_client.ActivateLicense(serial, hardwareFingerprint))
                 throw new CommandException(ACTIVATION_FAILED);
         }
 
@@ -306,7 +306,6 @@ namespace NLT
                         // C:\lic\move.lcxp produces C:\lic\move.for_manual_activation.lcxp.
                         if(errorCode == ErrorCode.LICENSE_FILE_NOT_FOUND)
                         {
-                            FileInfo info = new FileInfo(path);
                             string manualActivationPackage = Path.ChangeExtension(path, "for_manual_activation.lcxp");
                             ErrorCode code;
                             m_client.CreateReactivationPackage(package, manualActivationPackage, out code);
