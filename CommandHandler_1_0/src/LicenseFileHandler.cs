@@ -136,6 +136,15 @@ namespace CommandHandler_1_0
 		/// </summary>
 		~LicenseFileHandler()
 		{
+			ReleaseTemporaryStore();
+		}
+
+		/// <summary>
+		/// Closes and deletes the locker file and, in external mode, deletes the temporary store.
+		/// The finalizer runs it, and so does a repeated SetLicenseFile.
+		/// </summary>
+		private void ReleaseTemporaryStore()
+		{
 			if ( lockerFile_ != null)
 			{
 				lockerFile_.Close();
@@ -1018,18 +1027,7 @@ namespace CommandHandler_1_0
 			InternalLog.Log(TraceEventType.Verbose, "CreateTemporaryDirectoryAndLockerFile");
 
 			// A second call releases the locker file and the store folder of the first.
-			if ( lockerFile_ != null)
-			{
-				lockerFile_.Close();
-				File.Delete( lockerFilePath_);
-				try
-				{
-					Directory.Delete( temporaryDirectory_, true);
-				}
-				catch
-				{
-				}
-			}
+			ReleaseTemporaryStore();
 
 			lockerFile_ = null;
 			lockerFilePath_ = null;

@@ -125,6 +125,15 @@ namespace CommandHandler_1_1
 	    /// </summary>
 	    ~LicenseFileHandler()
 	    {
+		    ReleaseTemporaryStore();
+	    }
+
+	    /// <summary>
+	    /// Closes and deletes the locker file and, in external-file mode, deletes the temporary
+	    /// store. The finalizer runs it, and so does a repeated SetLicenseFile.
+	    /// </summary>
+	    void ReleaseTemporaryStore()
+	    {
 		    if (lockerFile_ != null)
 		    {
 			    lockerFile_.Close();
@@ -1140,16 +1149,7 @@ namespace CommandHandler_1_1
             ZenriLio.InternalLog.Log(TraceEventType.Verbose, "CreateTemporaryDirectoryAndLockerFile");
 
             // A second call releases the locker file and the store folder of the first.
-            if (lockerFile_ != null)
-            {
-                lockerFile_.Close();
-                File.Delete(lockerFilePath_);
-                try {
-                    Directory.Delete(temporaryDirectory_, true);
-                }
-                catch {
-                }
-            }
+            ReleaseTemporaryStore();
 
             lockerFile_ = null;
             lockerFilePath_ = null;
