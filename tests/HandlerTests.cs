@@ -32,7 +32,7 @@ public class HandlerTests
         foreach (bool version11 in new[] { true, false })
         {
             var storeLock = new Mutex();
-            CommandHandler.IHandler handler = version11 ? (CommandHandler.IHandler)new CommandHandler_1_1.Handler_1_1(storeLock, false, false) : new CommandHandler_1_0.Handler_1_0(storeLock, false, false);
+            CommandHandler.IHandler handler = version11 ? new CommandHandler_1_1.Handler_1_1(storeLock, false, false) : new CommandHandler_1_0.Handler_1_0(storeLock, false, false);
             // Another connection's thread ended while it held the store lock, so GS's wait throws.
             var thread = new Thread(() => storeLock.WaitOne());
             thread.Start();
